@@ -45,6 +45,7 @@ namespace Example
                 bool cancelSent = false;
                 ManualResetEvent completed = new ManualResetEvent(false);
                 Thread jobThread = null;
+                Exception jobError = null;
                 EventHandler<ACLMProgressChangedEventArgs> progress = (sender, e) =>
                 {
                     Console.WriteLine("{0,3}% {1}", e.ProgressPercentage, e.ACLMEventDetails);
@@ -57,8 +58,13 @@ namespace Example
                 Func<string, EventHandler<ACLMCompletedEventArgs>> completion = name => (sender, e) =>
                 {
                     Console.WriteLine("{0} completed: Cancelled={1} Error={2}", name, e.Cancelled, e.Error == null ? "none" : e.Error.Message);
+                    if (e.Error != null && e.Error.InnerException != null)
+                    {
+                        Console.WriteLine("  {0}", e.Error.InnerException.Message);
+                    }
                     if (job.StartsWith(name))
                     {
+                        jobError = e.Error;
                         // The job's own thread raises its completion, then unloads the worker's domain.
                         jobThread = Thread.CurrentThread;
                         completed.Set();
@@ -80,7 +86,7 @@ namespace Example
                     completed.WaitOne();
                     jobThread.Join();
                 }
-                return 0;
+                return jobError == null ? 0 : 1;
             }
             catch (Exception ex)
             {
