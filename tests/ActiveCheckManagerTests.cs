@@ -27,7 +27,7 @@ namespace IXVEVO.ActiveCheckLocalMode.Tests
         private const string RegPath = "MellaDor\\CPSS8\\ActiveCheck";
         private static readonly string Home = AppDomain.CurrentDomain.BaseDirectory;
         private readonly List<KeyValuePair<string, EventArgs>> events = new List<KeyValuePair<string, EventArgs>>();
-        private readonly List<Thread> jobThreads = new List<Thread>();
+        private Thread jobThread;
         private readonly ActiveCheckManager manager;
 
         public ActiveCheckManagerTests()
@@ -237,24 +237,26 @@ namespace IXVEVO.ActiveCheckLocalMode.Tests
                 if (e is ACLMCompletedEventArgs)
                 {
                     // The job's own thread raises the completion and then unloads the worker.
-                    jobThreads.Add(Thread.CurrentThread);
+                    jobThread = Thread.CurrentThread;
                 }
             }
         }
 
         private List<ACLMProgressChangedEventArgs> Progress(string job)
         {
-            lock (events)
-            {
-                return events.Where(e => e.Key == job).Select(e => e.Value).OfType<ACLMProgressChangedEventArgs>().ToList();
-            }
+            return Events<ACLMProgressChangedEventArgs>(job);
         }
 
         private List<ACLMCompletedEventArgs> Completions(string job)
         {
+            return Events<ACLMCompletedEventArgs>(job);
+        }
+
+        private List<T> Events<T>(string job) where T : EventArgs
+        {
             lock (events)
             {
-                return events.Where(e => e.Key == job).Select(e => e.Value).OfType<ACLMCompletedEventArgs>().ToList();
+                return events.Where(e => e.Key == job).Select(e => e.Value).OfType<T>().ToList();
             }
         }
 
@@ -264,10 +266,13 @@ namespace IXVEVO.ActiveCheckLocalMode.Tests
         private ACLMCompletedEventArgs WaitForCompletion(string job)
         {
             Assert.True(SpinWait.SpinUntil(() => Completions(job).Count > 0, 60000), job + " did not complete");
+            // Joined outside the lock, since the job's thread may still record a later event.
+            Thread thread;
             lock (events)
             {
-                jobThreads.Last().Join();
+                thread = jobThread;
             }
+            thread.Join();
             return Completions(job).Last();
         }
 
