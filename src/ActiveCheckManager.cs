@@ -574,10 +574,9 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
             pos = 0;
             try
             {
-                // This goes through the public UpdateApp, which repeats the running check and
-                // Reset and sets weight to 1 again. The other async cores call their Core method
-                // directly.
-                UpdateApp();
+                // The Core method is called directly, so a cancel made before this thread runs is
+                // not reset again.
+                UpdateAppCore();
             }
             catch (Exception ex)
             {
@@ -714,8 +713,10 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
                 // Loading the assembly by strong name resolves its file location.
                 path = System.Reflection.Assembly.Load(new System.Reflection.AssemblyName(strongName)).Location;
             }
-            catch
-            { 
+            catch (Exception ex)
+            {
+                // The cause goes on with the exception, since an empty path would only fail later.
+                throw new InitializationException("The assembly: " + strongName + " couldn't be loaded.", ex);
             }
             return path;
         }

@@ -71,13 +71,9 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
             // Compile the source and do we have a new assembly
             LogUtil.LogMsg("Begin compiler assembly");
             CompilerResults compilerResults = codeDomProvider.CompileAssemblyFromDom(codeCompilerParameters, generatedCode);
-            if (compilerResults == null || compilerResults.CompiledAssembly == null)
-            {
-                throw new InitializationException("\nDynamic Compiliation object is null");
-            }
-            // The text is built for warnings too, but the exception is thrown only when at least
-            // one entry exists.
-            if (compilerResults.Errors != null)
+            // The errors are checked before CompiledAssembly is read, because a failed compilation
+            // has no assembly to load. The text lists warnings too, but only an error is thrown.
+            if (compilerResults != null && compilerResults.Errors != null)
             {
                 StringBuilder sb = new StringBuilder();
                 sb.AppendFormat("\nDynamic Compiliation Errors\n------------------------------------------------\n");
@@ -85,10 +81,14 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
                 {
                     sb.AppendFormat("  {0}\n", compilerResults.Errors[i].ErrorText);
                 }
-                if (compilerResults.Errors.Count > 0)
+                if (compilerResults.Errors.HasErrors)
                 {
                     throw new InitializationException(sb.ToString());
                 }
+            }
+            if (compilerResults == null || compilerResults.CompiledAssembly == null)
+            {
+                throw new InitializationException("\nDynamic Compiliation object is null");
             }
             // The name has to match the generated code: namespace "Proxy" and class
             // targetClass.Name + "Proxy". For a class Foo this gives "Proxy.FooProxy".

@@ -34,16 +34,28 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
             RegisterDynamicAppDomain(appDomainKey, appDomain, tempDir);
             string executingAssemblyName = Assembly.GetExecutingAssembly().GetName().Name;
             string proxyTypename = typeof(ProxyGenerator).FullName;
-            LogUtil.LogMsg("Begin CreateInstance of proxyGenerator");
-            ProxyGenerator proxyGenerator = (ProxyGenerator) appDomain.CreateInstanceAndUnwrap(executingAssemblyName, proxyTypename);
-            // The paths point at the copies in tempDir, so the originals are not loaded into the
-            // proxy domain.
-            string obsAssemblyName = tempDir + @"/" + Path.GetFileName(classAssemblyFilename);
-            string interfaceAssemblyName = tempDir + @"/" + Path.GetFileName(interfaceAssemblyFilename);
-            LogUtil.LogMsg("Begin CreateInstance");
-            object remotedProxy = proxyGenerator.GenerateRemotedProxyObject(tempDir, obsAssemblyName, targetClassName, interfaceAssemblyName, targetInterfaceName);                    
-            ((ISupportUnloading) remotedProxy).AppDomainKey = appDomainKey;
-            return remotedProxy;
+            try
+            {
+                LogUtil.LogMsg("Begin CreateInstance of proxyGenerator");
+                ProxyGenerator proxyGenerator = (ProxyGenerator) appDomain.CreateInstanceAndUnwrap(executingAssemblyName, proxyTypename);
+                // The paths point at the copies in tempDir, so the originals are not loaded into the
+                // proxy domain.
+                string obsAssemblyName = tempDir + @"/" + Path.GetFileName(classAssemblyFilename);
+                string interfaceAssemblyName = tempDir + @"/" + Path.GetFileName(interfaceAssemblyFilename);
+                LogUtil.LogMsg("Begin CreateInstance");
+                object remotedProxy = proxyGenerator.GenerateRemotedProxyObject(tempDir, obsAssemblyName, targetClassName, interfaceAssemblyName, targetInterfaceName);                    
+                ((ISupportUnloading) remotedProxy).AppDomainKey = appDomainKey;
+                return remotedProxy;
+            }
+            catch
+            {
+                // No caller gets the key of a proxy that failed, so its domain and directory are
+                // released here.
+                _appDomainRegistry.Remove(appDomainKey);
+                AppDomain.Unload(appDomain);
+                DeleteFileSystemInfo(new DirectoryInfo(tempDir));
+                throw;
+            }
         }
         private static void CopyRequiredAssembliesToDynamicApplicationBaseDirectory(string tempDir, string hostControllerAssemblyFilename, string targetClassAssemblyFilename, string targetInterfaceAssemblyFilename)
         {
@@ -70,7 +82,7 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
         private static string CreateTempDirectory(string className)
         {
             Guid directoryKey						= Guid.NewGuid();
-            string dynamicApplicationBaseDirectory	= generatedProxyTemporaryDirectory + @"/" + className + "_" + directoryKey.ToString();             
+            string dynamicApplicationBaseDirectory	= Path.Combine(generatedProxyTemporaryDirectory, className + "_" + directoryKey.ToString());             
             if (!Directory.Exists(dynamicApplicationBaseDirectory))
             {
                 Directory.CreateDirectory(dynamicApplicationBaseDirectory);

@@ -1,4 +1,5 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -190,27 +191,55 @@ namespace IXVEVO.ActiveCheckLocalMode.Tests
         }
 
         [Theory]
-        [InlineData("Tests.dll", "IXVEVO.ActiveCheckLocalMode.Tests.UnsignedWorker")]
-        [InlineData("IXVEVO.ActiveCheckLocalMode.Stubs.dll", "IXVEVO.ActiveCheckLocalMode.Stubs.NoSuchWorker")]
-        public void WorkerThatCannotBeLoadedFailsTheJob(string assemblyName, string className)
+        [InlineData("Tests.dll", "IXVEVO.ActiveCheckLocalMode.Tests.UnsignedWorker", "couldn't be loaded")]
+        [InlineData("IXVEVO.ActiveCheckLocalMode.Stubs.dll", "IXVEVO.ActiveCheckLocalMode.Stubs.NoSuchWorker", "couldn't be loaded")]
+        // Not a worker: its proxy does not compile, and the compiler's errors are reported.
+        [InlineData("IXVEVO.ActiveCheckLocalMode.Stubs.dll", "IXVEVO.ActiveCheckLocalMode.ServiceFacade.HPAsset", "Dynamic Compiliation Errors")]
+        public void WorkerThatCannotBeLoadedFailsTheJob(string assemblyName, string className, string reason)
+        {
+            WithWorker(assemblyName, className, () =>
+            {
+                UpdatingFailedException failure = Assert.Throws<UpdatingFailedException>(() => manager.UpdateApp());
+                Assert.IsType<InitializationException>(failure.InnerException);
+                manager.DetectAsync();
+                Exception error = WaitForCompletion("Detect").Error;
+                Assert.IsType<InitializationException>(error);
+                Assert.Contains(reason, error.Message);
+                Assert.Empty(Progress("UpdateApp"));
+            });
+        }
+
+        [Fact]
+        public void WorkerWhoseProxyCompilesWithWarningsRuns()
+        {
+            // Using an obsolete worker class gives the proxy's compilation warnings but no error.
+            CompilerParameters parameters = new CompilerParameters(new[] { Path.Combine(Home, "IXVEVO.ActiveCheckLocalMode.Stubs.dll"),
+                Path.Combine(Home, "IXVEVO.ActiveCheckLocalMode.ServiceFacade.dll") }, Path.Combine(Home, "ObsoleteWorker.dll"));
+            parameters.CompilerOptions = "-keyfile:" + Path.Combine(Home, "ACLM.snk");
+            Assert.False(CodeDomProvider.CreateProvider("CSharp").CompileAssemblyFromSource(parameters,
+                "namespace Legacy { [System.Obsolete] public class ObsoleteWorker : IXVEVO.ActiveCheckLocalMode.Stubs.UpdateWorker { } }").Errors.HasErrors);
+            WithWorker("ObsoleteWorker.dll", "Legacy.ObsoleteWorker", () => manager.UpdateApp());
+            Assert.Null(Assert.Single(Completions("UpdateApp")).Error);
+        }
+
+        /// <summary>
+        /// Runs job with every ImplementClass of ACLMConfig.xml set to the given worker, then
+        /// restores the shipped config.
+        /// </summary>
+        private static void WithWorker(string assemblyName, string className, Action job)
         {
             string config = Path.Combine(Home, "ACLMConfig.xml");
             string shipped = File.ReadAllText(config);
             try
             {
                 XDocument document = XDocument.Load(config);
-                foreach (XElement implementClass in document.Root.Elements().Select(job => job.Element("ImplementClass")))
+                foreach (XElement implementClass in document.Root.Elements().Select(element => element.Element("ImplementClass")))
                 {
                     implementClass.SetAttributeValue("AssemblyName", assemblyName);
                     implementClass.SetAttributeValue("ClassName", className);
                 }
                 document.Save(config);
-
-                UpdatingFailedException failure = Assert.Throws<UpdatingFailedException>(() => manager.UpdateApp());
-                Assert.IsType<InitializationException>(failure.InnerException);
-                manager.DetectAsync();
-                Assert.IsType<InitializationException>(WaitForCompletion("Detect").Error);
-                Assert.Empty(Progress("UpdateApp"));
+                job();
             }
             finally
             {
