@@ -395,10 +395,6 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
         private static CodeMemberMethod GenerateLoadProxiedObjectFromTargetAssembly ( 	Type targetClass, 
                                                                                         Type targetInterface)
         {
-            // Obtain a reference to the codedom construct that identifies 
-            // the target class.
-            CodeTypeReference targetClassReference = new CodeTypeReference(targetClass);
-
             // Get the type of the target class, this is required for the CreateInstance static
             // method on System.Activator
             CodeTypeOfExpression targetTypeReference = new CodeTypeOfExpression(targetClass);
@@ -410,7 +406,7 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
                 "CreateInstance",new CodeExpression[]{targetTypeReference});
 
             // Generate a return statement that returns the created instance
-            CodeMethodReturnStatement memberIndexerReturn = new CodeMethodReturnStatement(createInstance);
+            CodeMethodReturnStatement createInstanceReturn = new CodeMethodReturnStatement(createInstance);
 
             // Create a new method definition in our code structure (for the proxy class).  
             // Declare it as overridden/protected - and has a return statement that we created above.
@@ -418,7 +414,7 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
                                               ReturnType=new CodeTypeReference(typeof(object)), 
                                               Attributes=	MemberAttributes.Override | 
                                                         MemberAttributes.Family, 
-                                              Statements={memberIndexerReturn}};
+                                              Statements={createInstanceReturn}};
 
         }
 
@@ -429,7 +425,6 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
         private static CodeMemberMethod GenerateSerializableFromTargetAssembly(	Type targetClass, 
                                                                                 Type targetInterface)
         {
-            CodeTypeReference targetClassReference = new CodeTypeReference(targetClass);
             CodeTypeOfExpression targetTypeReference = new CodeTypeOfExpression(targetClass);
             CodeMemberMethod codeRemotedProxyMethod	= null;
             foreach (MethodInfo mi in targetInterface.GetMethods()) 
@@ -490,18 +485,18 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
             Type targetInterface)
         {
             CodeTypeMemberCollection col = new CodeTypeMemberCollection();
-            foreach (EventInfo mi in targetInterface.GetEvents()) 
+            foreach (EventInfo ei in targetInterface.GetEvents()) 
             {
-                if (mi.IsSpecialName==false)
+                if (ei.IsSpecialName==false)
                 {
                     CodeMemberEvent eventProxy = new CodeMemberEvent();
                     eventProxy.Attributes = MemberAttributes.Public | MemberAttributes.Final;
-                    eventProxy.Name = mi.Name;
-                    eventProxy.Type = new CodeTypeReference(mi.EventHandlerType);
+                    eventProxy.Name = ei.Name;
+                    eventProxy.Type = new CodeTypeReference(ei.EventHandlerType);
                     col.Add(eventProxy);
 
                     CodeMemberMethod eventMethodListener	= new CodeMemberMethod();
-                    eventMethodListener.Name				= "On"+mi.Name;
+                    eventMethodListener.Name				= "On"+ei.Name;
                     eventMethodListener.Attributes			= MemberAttributes.Private | MemberAttributes.Final;
                     eventMethodListener.ReturnType			= new CodeTypeReference(typeof(void));
 
@@ -509,7 +504,7 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
                     CodeDelegateInvokeExpression cdie = new CodeDelegateInvokeExpression(new CodeVariableReferenceExpression("eventDelegate"));
                             
                     // Process paramaters
-                    foreach(ParameterInfo pi in mi.EventHandlerType.GetMethod("Invoke").GetParameters())
+                    foreach(ParameterInfo pi in ei.EventHandlerType.GetMethod("Invoke").GetParameters())
                     {
                         FieldDirection direction = FieldDirection.In;
                         Type paramType;
@@ -548,9 +543,9 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
 
                     // Generate: EventType eventDelegate = eventName;
                     eventMethodListener.Statements.Add(
-                        new CodeVariableDeclarationStatement(	mi.EventHandlerType, 
+                        new CodeVariableDeclarationStatement(	ei.EventHandlerType, 
                         "eventDelegate", 
-                        new CodeVariableReferenceExpression(mi.Name)));
+                        new CodeVariableReferenceExpression(ei.Name)));
                             
                     //Generate: if(eventDelegate != null) 
                     eventMethodListener.Statements.Add(
@@ -564,7 +559,7 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
 
                     // Generate in the constructor: _obj.eventName  += new EventHandler(OnEventName);
                     constructor.Statements.Add(new CodeAttachEventStatement(
-                        new CodeEventReferenceExpression(new CodeVariableReferenceExpression("_obj"), mi.Name),
+                        new CodeEventReferenceExpression(new CodeVariableReferenceExpression("_obj"), ei.Name),
                         new CodeMethodReferenceExpression(new CodeThisReferenceExpression(),eventMethodListener.Name)));
 
                 }
