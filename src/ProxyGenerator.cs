@@ -49,11 +49,11 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
             CodeDomProvider codeDomProvider = CodeDomProvider.CreateProvider("CSharp");
             // The references are built from tempDir, so the compiler binds to the same copies this
             // domain loaded.
-            string obsAssemblyName = tempDir + "\\" + Path.GetFileName(classAssemblyFilename);
+            string classAssemblyName = tempDir + "\\" + Path.GetFileName(classAssemblyFilename);
             string currentAssemblyName = tempDir + "\\" + Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase);
             string interfaceAssemblyName = tempDir + "\\" +Path.GetFileName(interfaceAssemblyFilename);
             // Build the parameters for source compilation.
-            CompilerParameters codeCompilerParameters = new CompilerParameters(new String[] { obsAssemblyName, 
+            CompilerParameters codeCompilerParameters = new CompilerParameters(new String[] { classAssemblyName, 
                                                                                                 currentAssemblyName, 
                                                                                                 interfaceAssemblyName });
             

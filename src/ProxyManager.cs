@@ -40,10 +40,10 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
                 ProxyGenerator proxyGenerator = (ProxyGenerator) appDomain.CreateInstanceAndUnwrap(executingAssemblyName, proxyTypename);
                 // The paths point at the copies in tempDir, so the originals are not loaded into the
                 // proxy domain.
-                string obsAssemblyName = tempDir + @"/" + Path.GetFileName(classAssemblyFilename);
+                string classAssemblyName = tempDir + @"/" + Path.GetFileName(classAssemblyFilename);
                 string interfaceAssemblyName = tempDir + @"/" + Path.GetFileName(interfaceAssemblyFilename);
                 LogUtil.LogMsg("Begin CreateInstance");
-                object remotedProxy = proxyGenerator.GenerateRemotedProxyObject(tempDir, obsAssemblyName, targetClassName, interfaceAssemblyName, targetInterfaceName);                    
+                object remotedProxy = proxyGenerator.GenerateRemotedProxyObject(tempDir, classAssemblyName, targetClassName, interfaceAssemblyName, targetInterfaceName);                    
                 ((ISupportUnloading) remotedProxy).AppDomainKey = appDomainKey;
                 return remotedProxy;
             }
