@@ -166,7 +166,7 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
                 {
                     _al.Add(_adre);
                 }
-                return (AppDomainRegistryEntry[])_al.ToArray(typeof(AppDomainRegistryEntry)); ;
+                return (AppDomainRegistryEntry[])_al.ToArray(typeof(AppDomainRegistryEntry));
             }
         }
     }

@@ -107,7 +107,7 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
                     ISupportUnloading	supportUnloading	= (ISupportUnloading) unloadableObject;
                     if ( _appDomainRegistry.Contains(supportUnloading.AppDomainKey) )
                     {
-                        AppDomainRegistryEntry	appDomainRegEntry	= (AppDomainRegistryEntry) _appDomainRegistry[supportUnloading.AppDomainKey];
+                        AppDomainRegistryEntry	appDomainRegEntry	= _appDomainRegistry[supportUnloading.AppDomainKey];
                         // The entry is removed before unloading, so a failed unload does not leave
                         // it registered.
                         _appDomainRegistry.Remove(supportUnloading.AppDomainKey);
@@ -228,8 +228,8 @@ namespace IXVEVO.ActiveCheckLocalMode.SessionManager
                 {
                     // Children are deleted first, because a non-recursive Delete on a directory
                     // needs it to be empty.
-                    foreach (FileSystemInfo dirs in di.GetFileSystemInfos())
-                        DeleteFileSystemInfo(dirs);
+                    foreach (FileSystemInfo child in di.GetFileSystemInfos())
+                        DeleteFileSystemInfo(child);
                 }
                 fsi.Delete();
             }
